@@ -1,4 +1,3 @@
-using ObnoTec.Communication.Properties;
 using System;
 using System.ComponentModel;
 

@@ -1,4 +1,3 @@
-using ObnoTec.Communication.Properties;
 using InTheHand.Net;
 
 namespace ObnoTec.Communication

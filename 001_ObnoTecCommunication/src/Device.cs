@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ObnoTec.Communication.Protocols;
 using System.Threading;
-using ObnoTec.Communication.Collections;
 using Action = System.Action;
 
 namespace ObnoTec.Communication

@@ -192,6 +192,8 @@ namespace ObnoTec.Communication
         Stim = 1,
         Ets = 2,
         StimProg = 3,
+        HomeReportMenu = 4,
+        SessionReportMenu = 5,
 
         EmgWRPhase = 10,
         EmgTemplatePhase = 11,
@@ -216,7 +218,18 @@ namespace ObnoTec.Communication
         SessionStatistics,
         ReportStatistics,
         NoData,
-        Sessions
+        Sessions,
+        Paired,
+        Loaded,
+        NoBtFound,
+        DailyReport
+    }
+
+    public enum DeviceKind
+    {
+        Bluetooth,
+        Comport,
+        Simulated
     }
 
     public enum DeviceUsedAs

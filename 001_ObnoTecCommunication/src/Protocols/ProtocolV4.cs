@@ -1,7 +1,4 @@
 using InTheHand.Net;
-using Obnotec.Comm;
-using ObnoTec.Comm;
-using ObnoTec.Communication.Bluetooth;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

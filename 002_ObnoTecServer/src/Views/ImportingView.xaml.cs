@@ -1,0 +1,12 @@
+namespace ObnoTecServer.Views
+{
+    using System.Windows;
+
+    public partial class ImportingView : Window
+    {
+        public ImportingView()
+        {
+            InitializeComponent();
+        }
+    }
+}
