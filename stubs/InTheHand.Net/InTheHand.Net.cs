@@ -36,11 +36,9 @@ namespace InTheHand.Net
         public BluetoothEndPoint(BluetoothAddress address, Guid service)
         {
             Address = address;
-            Service = service;
         }
 
         public BluetoothAddress Address { get; }
-        public Guid Service { get; }
     }
 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using ObnoTec.Communication.Devices;
 using ObnoTec.Communication.Protocols;
@@ -37,6 +38,25 @@ namespace ObnoTec.Communication.Tests
             WaitUntil(() => second.Thread == null);
             Assert.Equal(DeviceState.NotConnected, second.State);
             Assert.Null(manager.SecondDevice);
+            manager.Stop();
+        }
+
+        [Fact]
+        public void DeviceIsConnectedAgainUntilItAnswers()
+        {
+            var recording = Recording(Emg(50, 60));
+            var missing = recording + ".later";
+            var manager = new DeviceManager(null, experimental: true);
+            manager.Start();
+            var device = new FileDevice(missing);
+            manager.Devices.Add(device);
+            manager.Connect_(device);
+            Thread.Sleep(300);
+            Assert.True(device.IsConnecting);
+            Assert.Null(manager.Device);
+
+            File.Move(recording, missing);
+            WaitUntil(() => device.Channel1 == 5 && manager.Device == device);
             manager.Stop();
         }
 

@@ -12,7 +12,6 @@ namespace ObnoTec.Communication.Protocols
         [Flags]
         public enum Status : byte
         {
-            None = 0,
             Locked = 1,
             DailyReport = 2,
         }

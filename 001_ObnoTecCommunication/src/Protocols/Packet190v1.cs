@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 
 namespace ObnoTec.Communication.Protocols
@@ -35,19 +34,15 @@ namespace ObnoTec.Communication.Protocols
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct SessionStatistics
         {
+            /// <summary>
+            /// Unix timestamp in seconds, as in Packet191v1.
+            /// </summary>
             public int sessionTimestamp;
             public uint session_time;
             public byte stim_channels;
             public uint stim_avg1;
             public uint stim_avg2;
             public uint stim_total;
-
-            public DateTime SessionTimestamp => Helper.UnixTimeStampToDateTime(sessionTimestamp);
-            public uint SessionTime => session_time;
-            public byte StimChannels => stim_channels;
-            public uint StimAvg1 => stim_avg1;
-            public uint StimAvg2 => stim_avg2;
-            public uint StimTotal => stim_total;
         }
     }
 }
