@@ -84,8 +84,7 @@ namespace ObnoTec.Communication.Protocols
 			var packetId = buffer[1];
 			if (packetId >= 2 && packetId <= 12)
 			{
-				ReadStatus(device, buffer[2]);
-				ReadPacketX(now, device, buffer, packetId);
+				ReadStatusPacket(now, device, buffer, packetId);
 				// Mode and state follow the phase type, except while a stored session keeps the
 				// Sessions state.
 				if (stateCounter > 0)
