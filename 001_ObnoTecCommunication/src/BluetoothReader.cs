@@ -149,7 +149,8 @@ namespace ObnoTec.Communication
             lock (readLocker)
             {
                 // The timeout restarts whenever bytes arrive, so it limits the length of a stall
-                // rather than the total read time.
+                // rather than the total read time. Only bytes already there are read, so a stalled
+                // device can't block the read past the timeout.
                 for (int r = 0; count > r;)
                 {
                     if (stream == null)
@@ -157,7 +158,7 @@ namespace ObnoTec.Communication
                         throw new InvalidOperationException("Reading from disposed BluetoothReader");
                     }
 
-                    int l = stream.Read(buffer, r + offset, count - r);
+                    int l = stream.DataAvailable ? stream.Read(buffer, r + offset, count - r) : 0;
 
                     if (l > 0)
                     {

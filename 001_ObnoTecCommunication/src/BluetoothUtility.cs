@@ -161,12 +161,13 @@ namespace ObnoTec.Communication
         {
             lock (deviceLocker)
             {
+                // Stopped first, so a failing update doesn't leave the timer firing every second.
+                timer.Stop();
                 if (devicesChange != null)
                 {
                     devicesChange(devices.Values);
                 }
                 UpdateDevices();
-                timer.Stop();
             }
         }
 

@@ -28,8 +28,10 @@ namespace ObnoTec.Communication
             // WMI Query is not thread safe!
             lock (locker)
             using (var searcher = new ManagementObjectSearcher(searchQuery))
+            using (var results = searcher.Get())
             {
-                foreach (var device in searcher.Get())
+                foreach (var device in results)
+                using (device)
                 {
                     string name = device.GetPropertyValue("Name").ToString();
 

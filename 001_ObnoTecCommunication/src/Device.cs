@@ -1739,32 +1739,34 @@ namespace ObnoTec.Communication
         /// </summary>
         public IDisposable DownloadReport(Action<Dictionary<DateTime, DailyEntry>> callback, Action<int> progressCallback)
         {
+            var collector = StatisticsCollector.ForReport(callback, progressCallback);
             lock (dailyLocker)
             {
-                StatisticsCollector = StatisticsCollector.ForReport(callback, progressCallback);
+                StatisticsCollector = collector;
             }
-            // Disposing this resets whatever collector is current at that moment. If a newer
-            // download has started since, disposing an older handle cancels the newer one too.
-            return new Disposer(CancelDownload);
+            // Disposing this cancels only its own download, not a newer one started since.
+            return new Disposer(() => CancelDownload(collector));
         }
 
         public IDisposable DownloadSession(Action<DailyEntry> callback)
         {
+            var collector = StatisticsCollector.ForSession(callback);
             lock (dailyLocker)
             {
-                StatisticsCollector = StatisticsCollector.ForSession(callback);
+                StatisticsCollector = collector;
             }
-            return new Disposer(CancelDownload);
+            return new Disposer(() => CancelDownload(collector));
         }
 
         /// <summary>
         /// Takes the same lock as the download starters, so a cancel can't interleave with a new
         /// collector being installed.
         /// </summary>
-        private void CancelDownload()
+        private void CancelDownload(StatisticsCollector collector)
         {
             lock(dailyLocker)
-                StatisticsCollector = StatisticsCollector.Inactive;
+                if (StatisticsCollector == collector)
+                    StatisticsCollector = StatisticsCollector.Inactive;
         }
 
         public void InvokeReportProgress(int progress)
@@ -1994,10 +1996,9 @@ namespace ObnoTec.Communication
         #endregion
 
         /// <summary>
-        /// Returns the object to its disconnected defaults. The notifications from the Type setter
-        /// fire before the reported-info fields below are cleared, and clearing those fields raises
-        /// no notifications. Observers therefore learn about the new fallback values only through
-        /// the Type change.
+        /// Returns the object to its disconnected defaults. The reported-info fields are cleared
+        /// before Type is set, so the notifications from the Type setter already see the fallback
+        /// values.
         /// </summary>
         public void Reset(DeviceState state, DeviceType type = DeviceType.NoDevice)
         {
@@ -2005,10 +2006,14 @@ namespace ObnoTec.Communication
             IsStarted = false;
             Channel2State = OnOff.On;
 
+            _name = null;
+            _version = null;
+            _emgChannels = null;
+            _stimChannels = null;
+            _supportsDeviceControlled = null;
+            _supportsHomeReport = null;
             Type = type;
             ClinicalMode = ClinicalMode.Unknown;
-            // This assigns the fallback version. The getter only returns it once the reported
-            // version has been cleared further down.
             FirmwareVersion = "1.0";
             Channel1 = 0;
             Channel2 = 0;
@@ -2039,12 +2044,6 @@ namespace ObnoTec.Communication
             IsPressureModeOnChannelA = false;
             IsPumpActive = false;
             TypeId = null;
-            _name = null;
-            _version = null;
-            _emgChannels = null;
-            _stimChannels = null;
-            _supportsDeviceControlled = null;
-            _supportsHomeReport = null;
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace ObnoTec.Communication
             new string[] { null, "EMG", "EMG", "EMG", "EMG-U", "EMG-N" },
             new string[] { null, "STIM", "EMG", "ETS", "P+A", "EMG", "ETS", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM" },
             new string[] { null, "STIM", "EMG", "ETS", "P+A", "EMG", "ETS", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM" },
-            new string[] { null, "STIM", "EMG", "ETS", "ETS", "EMG-U", "EMG-N", "ETS-U", "ETS-N", "STIM", "STIM", "STIM", "STIM", "EMG", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM" },
+            new string[] { null, "STIM", "EMG", "ETS", "P+A", "EMG-U", "EMG-N", "ETS-U", "ETS-N", "STIM", "STIM", "STIM", "STIM", "EMG", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM", "STIM" },
         };
 
         /// <summary>
@@ -221,9 +221,9 @@ namespace ObnoTec.Communication
                 }
                 else // Bravo User Mode
                 {
-                    // On DuoBravo, program 5 becomes "P01". SineBravo also subtracts 4, so its
-                    // program 4 becomes "P00".
-                    return string.Format("{0} - P{1:00}", _mode, prog - 4);
+                    // The first user program becomes "P01": program 5 on DuoBravo, program 4 on
+                    // SineBravo.
+                    return string.Format("{0} - P{1:00}", _mode, prog - (mode == ClinicalMode.SineBravo ? 3 : 4));
                 }
             }
             else

@@ -670,7 +670,7 @@ namespace ObnoTec.Communication
                                         {
                                             device.IsInRange = false;
                                         }
-                                        if (rangeDelta > 30 && !device.IsConnecting && device.IsConnected)
+                                        if (rangeDelta > 30 && !device.IsConnecting && !device.IsConnected)
                                         {
                                             RemoveDevice(device);
                                         }
@@ -684,6 +684,7 @@ namespace ObnoTec.Communication
                                     var device = new BluetoothDevice_(d.GetName(), d.Address);
                                     device.LastSeen = DateTime.Now;
                                     device.IsInRange = true;
+                                    device.State = DeviceState.NotConnected;
                                     if (service != null) service.Sync(device);
                                     AddDevice(device);
                                     if (connectIfSeenDevice != null && device.Address == connectIfSeenDevice.Address)
@@ -715,7 +716,7 @@ namespace ObnoTec.Communication
                             var device = new ComportDevice_(d.Name);
                             AddDevice(device);
                             var comDevice = d;
-                            ThreadHelper.Start(() => StartDevice_(device), null, "Comport: " + comDevice.Name, ThreadPriority.Highest);
+                            device.Thread = ThreadHelper.Start(() => StartDevice_(device), null, "Comport: " + comDevice.Name, ThreadPriority.Highest);
                         }
                     }
                     for (int i = Devices.Count - 1; i >= 0; i--)

@@ -177,7 +177,7 @@ namespace ObnoTec.Communication
                 device.Reason = "TransmissionError";
                 throw;
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is AbortedException))
             {
                 device.Reason = "UnknownError";
                 throw;

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
+using InTheHand.Net.Sockets;
 using Xunit;
 using static ObnoTec.Communication.Tests.Packets;
 
@@ -58,7 +61,7 @@ namespace ObnoTec.Communication.Tests
         }
 
         [Fact]
-        public void DeviceThatDoesNotAnswerTimesOutAndIsRetried()
+        public async Task DeviceThatDoesNotAnswerTimesOutAndIsRetried()
         {
             var bluetooth = new BluetoothDevice("MyoPro", 0x0000000000AB);
             Assert.Throws<SocketException>(() => bluetooth.Connect());
@@ -68,6 +71,22 @@ namespace ObnoTec.Communication.Tests
             bluetooth.Reset();
             Assert.Throws<SocketException>(() => bluetooth.Connect());
             Assert.Equal("[Connecting]", bluetooth.ConnectionStatus);
+
+            // A device that stalls in the middle of its handshake reply.
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sock");
+            using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            listener.Bind(new UnixDomainSocketEndPoint(path));
+            listener.Listen(1);
+            var client = new BluetoothClient();
+            client.Client.Connect(new UnixDomainSocketEndPoint(path));
+            using var device = listener.Accept();
+            File.Delete(path);
+            device.Send(Encoding.ASCII.GetBytes("PIN"));
+
+            var handshake = Task.Run(() => new BluetoothReader(client).InitializeWithPin("1234"));
+            Assert.Same(handshake, await Task.WhenAny(handshake, Task.Delay(5000)));
+            await Assert.ThrowsAsync<TimeoutException>(() => handshake);
+            client.Dispose();
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using ObnoTec.Communication.Programs;
 using ObnoTec.Communication.Protocols;
 using Xunit;
 
@@ -21,6 +23,13 @@ namespace ObnoTec.Communication.Tests
             device.Reset(DeviceState.NotConnected, (DeviceType)10001);
             Assert.Equal("USB Device v1.0", device.Name);
 
+            // Reset after the device reported itself: the notified name is the fallback one.
+            device.SetDeviceInfo(DeviceType.MyoPlus2Pro, DeviceFlags.None, 2, 2, "MP2", "2.3");
+            string notified = null;
+            device.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") notified = device.Name; };
+            device.Reset(DeviceState.NotConnected, DeviceType.Unknown);
+            Assert.Equal("Not Connected", notified);
+
             var bluetooth = new BluetoothDevice("Myo2Pro-x1", 1);
             Assert.Equal("MyoPlus 2 Pro", bluetooth.DisplayName);
             bluetooth.DeviceType = DeviceType.Unknown;
@@ -36,6 +45,7 @@ namespace ObnoTec.Communication.Tests
             Assert.Equal(EmgEtsStim.Emg, DeviceHelper.GetTypeOfMode(ClinicalMode.DuoBravoNU, 5));
             Assert.Equal(EmgEtsStim.Emg, DeviceHelper.GetTypeOfMode(ClinicalMode.SineBravo, 40));
             Assert.Equal(EmgEtsStim.Emg, DeviceHelper.GetTypeOfMode(ClinicalMode.MyoPlusContinence, 1));
+            Assert.Equal(new TimeSpan(0, 2, 30), new Phase(PhaseType.Emg, 2.30).Time);
         }
 
         [Fact]
@@ -50,6 +60,7 @@ namespace ObnoTec.Communication.Tests
             Assert.Equal(SettingType.PhaseType, ProtocolV4.ReadSettingType(40, PhaseType.StimCon, true));
             Assert.Equal("ThresholdType", ProtocolV4.GetPropertyName(SettingType.Threshold));
             Assert.Equal("Delay", ProtocolV4.GetPropertyName(SettingType.Delay));
+            Assert.Equal("Filter2", ProtocolV4.GetPropertyName(SettingType.Emg2));
             var device = new Device { Setting = SettingType.RampUp, SettingValue = 15 };
             Assert.Equal("1.5 ( 15 )", device.SettingValueString);
             device.Setting = SettingType.SoundVolume;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ObnoTec.Communication.Devices;
 using ObnoTec.Communication.Protocols;
@@ -38,6 +39,17 @@ namespace ObnoTec.Communication.Tests
             WaitUntil(() => second.Thread == null);
             Assert.Equal(DeviceState.NotConnected, second.State);
             Assert.Null(manager.SecondDevice);
+
+            // A Bluetooth device that is disconnected and unseen for over 30 s leaves the list.
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", $"Myo2Pro-x1,00112233AABB,,{recording}");
+            WaitUntil(() => manager.Devices.Any(d => d is BluetoothDevice_));
+            var unseen = manager.Devices.OfType<BluetoothDevice_>().Single();
+            manager.Connect_(unseen);
+            WaitUntil(() => unseen.Channel2 == 20);
+            manager.Disconnect_(unseen);
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", ";");
+            WaitUntil(() => { unseen.LastSeen = DateTime.Now.AddSeconds(-31); return !manager.Devices.Contains(unseen); });
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", null);
             manager.Stop();
         }
 

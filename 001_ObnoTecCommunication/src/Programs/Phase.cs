@@ -33,7 +33,7 @@ namespace ObnoTec.Communication.Programs
             Type = type;
             // The fractional part is read as seconds in hundredths: 2.30 becomes 2 minutes 30
             // seconds. A fraction of 0.60 or more carries over into the next minute.
-            Time = new TimeSpan(0, (int)time, (int)(time * 100) % 100);
+            Time = new TimeSpan(0, (int)time, (int)Math.Round(time * 100) % 100);
         }
     }
 }

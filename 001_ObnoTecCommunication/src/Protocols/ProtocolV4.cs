@@ -726,6 +726,7 @@ namespace ObnoTec.Communication.Protocols
 				case SettingType.Threshold: return "ThresholdType";
 				case SettingType.SoundMode: return "BiofeedbackSound";
 				case SettingType.Emg1: return "Filter1";
+				case SettingType.Emg2: return "Filter2";
 				case SettingType.PhaseType: return "SettingsPhaseType";
 				default: return setting.ToString();
 			}
