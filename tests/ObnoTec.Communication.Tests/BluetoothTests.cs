@@ -13,7 +13,7 @@ namespace ObnoTec.Communication.Tests
 {
     public class BluetoothTests : IDisposable
     {
-        private const string Setting = "BLUETOOTH_STANDIN_DEVICES";
+        internal const string Setting = "BLUETOOTH_STANDIN_DEVICES";
         private const long Address = 0x00112233AABB;
 
         public BluetoothTests()

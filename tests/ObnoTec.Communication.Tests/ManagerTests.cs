@@ -41,15 +41,15 @@ namespace ObnoTec.Communication.Tests
             Assert.Null(manager.SecondDevice);
 
             // A Bluetooth device that is disconnected and unseen for over 30 s leaves the list.
-            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", $"Myo2Pro-x1,00112233AABB,,{recording}");
+            Environment.SetEnvironmentVariable(BluetoothTests.Setting, $"Myo2Pro-x1,00112233AABB,,{recording}");
             WaitUntil(() => manager.Devices.Any(d => d is BluetoothDevice_));
             var unseen = manager.Devices.OfType<BluetoothDevice_>().Single();
             manager.Connect_(unseen);
             WaitUntil(() => unseen.Channel2 == 20);
             manager.Disconnect_(unseen);
-            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", ";");
+            Environment.SetEnvironmentVariable(BluetoothTests.Setting, ";");
             WaitUntil(() => { unseen.LastSeen = DateTime.Now.AddSeconds(-31); return !manager.Devices.Contains(unseen); });
-            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN_DEVICES", null);
+            Environment.SetEnvironmentVariable(BluetoothTests.Setting, null);
             manager.Stop();
         }
 
