@@ -742,7 +742,7 @@ namespace ObnoTec.Communication
             {
                 device.State = DeviceState.NotConnected;
                 if (device is ComportDevice_)
-                    device.Type = (DeviceType)10001;
+                    device.Type = DeviceType.UsbDevice;
                 try
                 {
                     if (!device.IsPinRequired)
@@ -821,7 +821,7 @@ namespace ObnoTec.Communication
                 DeviceDisconnected(device);
                 device.Reset(DeviceState.NotConnected, DeviceType.Unknown);
                 if (device is ComportDevice_)
-                    device.Type = (DeviceType)10001;
+                    device.Type = DeviceType.UsbDevice;
                 if (IsRunning && !device.ShouldDisconnect && Devices.Contains(device))
                 {
                     Thread.Sleep(1000);

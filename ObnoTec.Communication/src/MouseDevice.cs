@@ -24,7 +24,7 @@ namespace ObnoTec.Communication
         {
             device.LastConnected = DateTime.Now;
             device.Mode = DeviceMode.Emg;
-            device.Type = (DeviceType)10002;
+            device.Type = DeviceType.MouseSimulator;
             device.State = DeviceState.Emg;
             device.EmgStim = Communication.EmgStim.Emg;
             device.Channel2State = OnOff.On;

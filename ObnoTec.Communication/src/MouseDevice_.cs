@@ -30,7 +30,7 @@ namespace ObnoTec.Communication
         {
             LastConnected = DateTime.Now;
             Mode = DeviceMode.Emg;
-            Type = (DeviceType)10002;
+            Type = DeviceType.MouseSimulator;
             State = DeviceState.Emg;
             EmgStim = Communication.EmgStim.Emg;
             Channel2State = OnOff.On;

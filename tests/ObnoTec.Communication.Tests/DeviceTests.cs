@@ -20,7 +20,7 @@ namespace ObnoTec.Communication.Tests
             device.Type = DeviceType.ObnoTecSimplex;
             Assert.Equal(1, device.EmgChannels);
             Assert.False(device.SupportsHomeReport);
-            device.Reset(DeviceState.NotConnected, (DeviceType)10001);
+            device.Reset(DeviceState.NotConnected, DeviceType.UsbDevice);
             Assert.Equal("USB Device v1.0", device.Name);
 
             // Reset after the device reported itself: the notified name is the fallback one.
