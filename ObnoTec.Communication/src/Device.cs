@@ -1518,7 +1518,7 @@ namespace ObnoTec.Communication
         {
             // The result is either the OnOff value Off or the channel-2 filter value. Consumers
             // must handle both enum types.
-            get { return Channel2State == OnOff.Off ? (object)OnOff.Off : (object)Filter2; }
+            get { return Channel2State == OnOff.Off ? OnOff.Off : Filter2; }
         }
 
         double _stimLimit;

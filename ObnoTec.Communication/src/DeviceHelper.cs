@@ -334,7 +334,7 @@ namespace ObnoTec.Communication
                     }
                 // Emg2 can be switched off (3), so the result is either OnOff or WideNarrow and
                 // callers must check the type.
-                case SettingType.Emg2: return value == 3 ? OnOff.Off : (object)(value == 1 ? WideNarrow.Wide : WideNarrow.Narrow);
+                case SettingType.Emg2: return value == 3 ? OnOff.Off : (value == 1 ? WideNarrow.Wide : WideNarrow.Narrow);
                 case SettingType.Emg1: return value == 1 ? WideNarrow.Wide : WideNarrow.Narrow;
                 case SettingType.Delay:
                 case SettingType.RampUp:
