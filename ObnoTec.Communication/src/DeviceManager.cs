@@ -715,8 +715,7 @@ namespace ObnoTec.Communication
                         {
                             var device = new ComportDevice_(d.Name);
                             AddDevice(device);
-                            var comDevice = d;
-                            device.Thread = ThreadHelper.Start(() => StartDevice_(device), null, "Comport: " + comDevice.Name, ThreadPriority.Highest);
+                            device.Thread = ThreadHelper.Start(() => StartDevice_(device), null, "Comport: " + d.Name, ThreadPriority.Highest);
                         }
                     }
                     for (int i = Devices.Count - 1; i >= 0; i--)
