@@ -1724,7 +1724,7 @@ namespace ObnoTec.Communication
                         PumpActivity(isActive);
                 });
         }
-        #endregion Action Invokation
+        #endregion Action Invocation
 
 
         #region Statistics

@@ -325,7 +325,7 @@ namespace ObnoTec.Communication
         }
 
         private bool usbChecked;
-        private object usbCheckedLoker = new object();
+        private object usbCheckedLocker = new object();
 
         private bool _isConnected;
         private bool _isBluetooth;
@@ -343,7 +343,7 @@ namespace ObnoTec.Communication
         {
             while (IsRunning)
             {
-                lock (usbCheckedLoker)
+                lock (usbCheckedLocker)
                 {
                     HasBluetooth = usbChecked && !HasUsbStick && UseBluetooth && BluetoothUtility.IsBluetoothAvailable();
                 }
@@ -413,7 +413,7 @@ namespace ObnoTec.Communication
                 var comDevices = UsbSerialDevicesEnabled ? ComportUtility.GetDevices() : Enumerable.Empty<ComportDevice>();
                 HasUsbStick = comDevices.Count() > 0;
 
-                lock (usbCheckedLoker) { usbChecked = true; }
+                lock (usbCheckedLocker) { usbChecked = true; }
 
                 lock (connectionLocker)
                 {
@@ -634,7 +634,7 @@ namespace ObnoTec.Communication
         {
             while (IsRunning)
             {
-                lock (usbCheckedLoker)
+                lock (usbCheckedLocker)
                 {
                     HasBluetooth = BluetoothUtility.IsBluetoothAvailable();
                 }
@@ -706,7 +706,7 @@ namespace ObnoTec.Communication
             {
                 var comDevices = ComportUtility.GetDevices();
                 HasUsbStick = comDevices.Count() > 0;
-                lock (usbCheckedLoker) { usbChecked = true; }
+                lock (usbCheckedLocker) { usbChecked = true; }
                 Execute.OnUIThread(() =>
                 {
                     foreach (var d in comDevices)
