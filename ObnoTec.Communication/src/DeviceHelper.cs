@@ -210,26 +210,26 @@ namespace ObnoTec.Communication
 
         public static string GetProgramName(ClinicalMode mode, int prog)
         {
-            string _mode = GetModeName(mode, prog);
+            string modeName = GetModeName(mode, prog);
             if (ClinicalMode.SineBravo <= mode && mode <= ClinicalMode.DuoBravoNU)
             {
                 // Custom programs keep their own number, for example "EMG Custom - PC3"; user
                 // programs are renumbered from 1.
                 if (prog <= (mode == ClinicalMode.SineBravo ? 3 : 4)) // Bravo Custom Mode
                 {
-                    return string.Format("{0} - PC{1}", _mode, prog);
+                    return string.Format("{0} - PC{1}", modeName, prog);
                 }
                 else // Bravo User Mode
                 {
                     // The first user program becomes "P01": program 5 on DuoBravo, program 4 on
                     // SineBravo.
-                    return string.Format("{0} - P{1:00}", _mode, prog - (mode == ClinicalMode.SineBravo ? 3 : 4));
+                    return string.Format("{0} - P{1:00}", modeName, prog - (mode == ClinicalMode.SineBravo ? 3 : 4));
                 }
             }
             else
             {
                 // Program 0 and the Unknown mode get the bare mode name with no program suffix.
-                return string.Format((prog == 0 || mode == ClinicalMode.Unknown) ? "{0}" : "{0} - P{1}", _mode, prog);
+                return string.Format((prog == 0 || mode == ClinicalMode.Unknown) ? "{0}" : "{0} - P{1}", modeName, prog);
             }
         }
 
